@@ -69,7 +69,7 @@ namespace update_service
                             {
                                 curr_count += 1;
 
-                                string fixed_path = item.Replace('/', '\\');
+                                string fixed_path = item.Replace('/', Path.DirectorySeparatorChar);
 
                                 //only stage files that resolve to a location inside the staging folder
                                 if (!IsInsideFolder("update_data", fixed_path))
@@ -96,30 +96,30 @@ namespace update_service
                                         {
 
                                             //creat all directories
-                                            if (fixed_path.Contains('\\'))
+                                            if (fixed_path.Contains(Path.DirectorySeparatorChar))
                                             {
-                                                string[] splits = fixed_path.Split('\\');
+                                                string[] splits = fixed_path.Split(Path.DirectorySeparatorChar);
                                                 string tmp_dir = "";
                                                 for (int i = 0; i < splits.Count();i++ )
                                                 {
                                                     if (i == splits.Count() - 1)
                                                         break;
 
-                                                    tmp_dir += splits[i] + '\\';
-                                                    if (!Directory.Exists(string.Format("update_data\\{0}", tmp_dir)))
-                                                        Directory.CreateDirectory(string.Format("update_data\\{0}", tmp_dir));
+                                                    tmp_dir += splits[i] + Path.DirectorySeparatorChar;
+                                                    if (!Directory.Exists(Path.Combine("update_data", tmp_dir)))
+                                                        Directory.CreateDirectory(Path.Combine("update_data", tmp_dir));
                                                 }
                                             }
 
-                                            Console.WriteLine(string.Format("[{0}/{1}]Downloading File: {2}", curr_count, file_count, fixed_path));
-                                            client.DownloadFile(new Uri(url_file), string.Format("update_data\\{0}", fixed_path));
+                                            Console.WriteLine(string.Format("[{0}/{1}]Downloading File: {2}", curr_count, files.Length, fixed_path));
+                                            client.DownloadFile(new Uri(url_file), Path.Combine("update_data", fixed_path));
 
                                             completed_download();
                                         }
                                     }
                                     else //if the file sizes are the same then we only need to copy the file no need to open a http connection to the file
                                     {
-                                        string copy_target = string.Format("update_data\\{0}", fixed_path);
+                                        string copy_target = Path.Combine("update_data", fixed_path);
                                         Directory.CreateDirectory(Path.GetDirectoryName(copy_target));
                                         File.Copy(item, copy_target);
 
@@ -147,7 +147,7 @@ namespace update_service
 
         private static bool IsInsideFolder(string baseFolder, string relativePath)
         {
-            string root = Path.GetFullPath(baseFolder).TrimEnd('\\') + '\\';
+            string root = Path.GetFullPath(baseFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string full = Path.GetFullPath(Path.Combine(baseFolder, relativePath));
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
