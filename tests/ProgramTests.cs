@@ -137,5 +137,47 @@ namespace update_service.Tests
             Assert.Equal(0, code);
             Assert.Equal("update service started", output.Trim());
         }
+
+        [Fact]
+        public void New_version_stages_each_file_under_update_data()
+        {
+            WritePackage(work_dir, true, "1.0");
+            WritePackage(repo_dir, true, "2.0", "a.txt", "sub/b.txt", "same.txt", "tool.exe");
+            Directory.CreateDirectory(Path.Combine(repo_dir, "sub"));
+            File.WriteAllText(Path.Combine(repo_dir, "a.txt"), "new a");
+            File.WriteAllText(Path.Combine(repo_dir, "sub/b.txt"), "bee");
+            File.WriteAllText(Path.Combine(repo_dir, "same.txt"), "remote");
+            File.WriteAllText(Path.Combine(repo_dir, "tool.exe"), "exe 2");
+            File.WriteAllText(Path.Combine(work_dir, "a.txt"), "old");
+            File.WriteAllText(Path.Combine(work_dir, "same.txt"), "local!");
+            File.WriteAllText(Path.Combine(work_dir, "tool.exe"), "exe 1");
+
+            var (code, output) = Run();
+
+            string staged = Path.Combine(work_dir, "update_data");
+            Assert.Equal(0, code);
+            Assert.Equal("new a", File.ReadAllText(Path.Combine(staged, "a.txt")));
+            Assert.Equal("bee", File.ReadAllText(Path.Combine(staged, "sub/b.txt")));
+            Assert.Equal("local!", File.ReadAllText(Path.Combine(staged, "same.txt")));
+            Assert.Equal("exe 2", File.ReadAllText(Path.Combine(staged, "tool.exe")));
+            Assert.Contains("[1/4]Downloading File: a.txt", output);
+            Assert.Contains("[4/4]Downloading File: tool.exe", output);
+            Assert.Contains("done...", output);
+        }
+
+        [Fact]
+        public void Path_leaving_update_data_is_skipped()
+        {
+            WritePackage(work_dir, true, "1.0");
+            WritePackage(repo_dir, true, "2.0", "../outside.txt", "a.txt");
+            File.WriteAllText(Path.Combine(repo_dir, "outside.txt"), "out");
+            File.WriteAllText(Path.Combine(repo_dir, "a.txt"), "new a");
+
+            var (code, _) = Run();
+
+            Assert.Equal(0, code);
+            Assert.False(File.Exists(Path.Combine(work_dir, "outside.txt")));
+            Assert.Equal("new a", File.ReadAllText(Path.Combine(work_dir, "update_data", "a.txt")));
+        }
     }
 }
