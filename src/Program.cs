@@ -121,7 +121,7 @@ namespace update_service
                                     {
                                         string copy_target = Path.Combine("update_data", fixed_path);
                                         Directory.CreateDirectory(Path.GetDirectoryName(copy_target));
-                                        File.Copy(item, copy_target);
+                                        File.Copy(item, copy_target, true);
 
                                         completed_download();
                                     }

@@ -151,6 +151,9 @@ namespace update_service.Tests
             File.WriteAllText(Path.Combine(work_dir, "a.txt"), "old");
             File.WriteAllText(Path.Combine(work_dir, "same.txt"), "local!");
             File.WriteAllText(Path.Combine(work_dir, "tool.exe"), "exe 1");
+            // staged by an earlier run
+            Directory.CreateDirectory(Path.Combine(work_dir, "update_data"));
+            File.WriteAllText(Path.Combine(work_dir, "update_data", "same.txt"), "stale");
 
             var (code, output) = Run();
 
