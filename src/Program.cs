@@ -73,7 +73,10 @@ namespace update_service
 
                                 //only stage files that resolve to a location inside the staging folder
                                 if (!IsInsideFolder("update_data", fixed_path))
+                                {
+                                    completed_download();
                                     continue;
+                                }
 
                                 string url_file = string.Format("{0}/{1}?ticks={2}", local_info.repo, fixed_path, Environment.TickCount);
 
@@ -126,6 +129,8 @@ namespace update_service
                                         completed_download();
                                     }
                                 }
+                                else
+                                    completed_download();
                             }
                         }
                     }
