@@ -55,7 +55,7 @@ namespace update_service
                         Console.WriteLine(string.Format("Remote Version: {0}", remote_info.version));
 
                         //versions differ so let's go through the list of files and their byte size, if they differ then update.
-                        if ((int)remote_info.CompareTo(local_info) == (int)ResultSet.Different)
+                        if (remote_info.CompareTo(local_info) == ResultSet.Different)
                         {
                             if (!Directory.Exists("update_data"))
                                 Directory.CreateDirectory("update_data");
