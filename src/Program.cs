@@ -82,8 +82,7 @@ namespace update_service
 
                                 long remote_size = -1;
 
-                                using (WebClient client = new System.Net.WebClient())
-                                    remote_size = GetFileSize(url_file);
+                                remote_size = GetFileSize(url_file);
 
                                 if (remote_size != -1)
                                 {
