@@ -133,7 +133,7 @@ namespace update_service
                             }
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         close_app();
                     }
